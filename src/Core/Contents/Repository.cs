@@ -1,0 +1,7 @@
+namespace Elvavex.Contents
+{
+    public class Repository
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.IO;
+
+namespace Elvavex
+{
+    public class Environment(string rootPath, IServiceProvider services)
+    {
+        public static Environment Current { get; set; }
+
+        public string RootPath { get; } = rootPath;
+        public IServiceProvider Services { get; } = services;
+
+        public string MapVirtualPath(string path) => Path.Combine(RootPath, path.TrimStart('~', '/'));
+
+        public static T GetService<T>() => (T)Current.Services.GetService(typeof(T));
+    }
+}
