@@ -7,10 +7,9 @@ namespace Elvavex
     {
         public static Environment Current { get; set; }
 
-        public string RootPath { get; } = rootPath;
-        public IServiceProvider Services { get; } = services;
+        IServiceProvider Services { get; } = services;
 
-        public string MapVirtualPath(string path) => Path.Combine(RootPath, path.TrimStart('~', '/'));
+        public string MapVirtualPath(string path) => Path.Combine(rootPath, path.TrimStart('~', '/'));
 
         public static T GetService<T>() => (T)Current.Services.GetService(typeof(T));
     }
