@@ -37,7 +37,7 @@ namespace FeedImport
             var p = item.Target;
             p.Code = item.Source.Code;
             p.Name = item.Source.Name;
-            p.CategoryId = importBase.GetCategoryId(ctx, item.Source.Category.Split('/'));
+            p.CategoryId = importBase.GetCategoryId(ctx, item.Source.Category?.Split('/') ?? []);
             ctx.Save(p);
             int seq = 0;
             var images = new Dictionary<string, string>();
