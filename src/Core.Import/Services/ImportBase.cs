@@ -30,7 +30,7 @@ namespace Elvavex.Import.Services
 
         protected string categoryFolder = "Trees~Catalog";
         protected Dictionary<string, DateTime> checkedImages = new();
-        protected Dictionary<string, (string,string)> treeCache = null;
+        protected Dictionary<string, (string ParentUUID, string Title)> treeCache = null;
 
         public M Model { get; set; }
         public string RootCategoryId { get; set; }
@@ -360,8 +360,8 @@ namespace Elvavex.Import.Services
             while (categories.Count>0)
             {
                 var id = (from it in treeCache
-                          where it.Value.Item1 == topId && it.Value.Item2 == categories[0].Trim()
-                          select new { it.Key, it.Value.Item1 }).FirstOrDefault();
+                          where it.Value.ParentUUID == topId && it.Value.Title == categories[0].Trim()
+                          select new { it.Key, it.Value.ParentUUID }).FirstOrDefault();
 
                 if (id != null)
                     topId = id.Key;
