@@ -142,7 +142,7 @@ namespace Elvavex.Import.Services
 
         public void Debug(string msg, params object[] parameters) => Log(LogLevel.Debug, msg, parameters);
                                                                 
-        public void LogError(string v) => Log(LogLevel.Error, v);
+        public void LogError(string msg) => Log(LogLevel.Error, msg);
 
         protected virtual string GetImagesFolder(ContentBase content) => content.FolderName + "~Images";
 
