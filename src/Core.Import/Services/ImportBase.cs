@@ -117,10 +117,8 @@ namespace Elvavex.Import.Services
         {    
             var classConverter = Environment.GetService<IImportConverter<M,S,T>>();
             var processList = import.Where(it => it.ImportType != ImportType.Ignore);
-            int ix = 0;
             foreach (var it in processList)
             {
-                ix++;
                 switch (it.ImportType)
                 {
                     case ImportType.Update: classConverter.Update(it, ctx, this); break;
